@@ -293,7 +293,7 @@ public sealed class UnityMerger
         // arity differs gets partial constraints instead of an index error.
         for (int i = 0; i < src.Count && i < dst.Count; i++)
             foreach (var c in src[i].Constraints)
-                dst[i].Constraints.Add(MapType(c));
+                dst[i].Constraints.Add(new GenericParameterConstraint(MapType(c.ConstraintType)));
     }
 
     private MethodDefinition FindMethod(TypeDefinition d, MethodDefinition s)

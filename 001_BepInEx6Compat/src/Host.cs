@@ -1,3 +1,4 @@
+extern alias BepInEx6;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,13 +61,13 @@ internal static partial class Host
 }
 
 // Takes BepInEx 6's logging and routes it through BepInEx 5's own logger instead.
-internal sealed class Forwarder : BepInEx.Logging.ILogListener
+internal sealed class Forwarder : BepInEx6::BepInEx.Logging.ILogListener
 {
     readonly Dictionary<string, BepInEx.Logging.ManualLogSource> _sources = new();
 
-    public BepInEx.Logging.LogLevel LogLevelFilter => BepInEx.Logging.LogLevel.All;
+    public BepInEx6::BepInEx.Logging.LogLevel LogLevelFilter => BepInEx6::BepInEx.Logging.LogLevel.All;
 
-    public void LogEvent(object? sender, BepInEx.Logging.LogEventArgs e)
+    public void LogEvent(object? sender, BepInEx6::BepInEx.Logging.LogEventArgs e)
     {
         try
         {
@@ -76,7 +77,7 @@ internal sealed class Forwarder : BepInEx.Logging.ILogListener
             {
                 if (!_sources.TryGetValue(name, out src!)) _sources[name] = src = BepInEx.Logging.Logger.CreateLogSource(name);
             }
-            src.Log(e.Level, e.Data);
+            src.Log((BepInEx.Logging.LogLevel)e.Level, e.Data);
         }
         catch { }
     }

@@ -64,6 +64,7 @@ static class Game
         var full = Compile(dir, "UnityEngine.CoreModule", "UnityEngine.CoreModule.cs", "FULL");
         var physics = Compile(dir, "UnityEngine.PhysicsModule", "UnityEngine.PhysicsModule.cs", null);
         var lib = Compile(dir, "ModLib", "ModLib.cs", null);
+        Compile(dir, "Mod5", "Mod5.cs", null, lib, Part("BepInEx.dll"));
         Compile(dir, "Mod6", "Mod6.cs", null, lib, Part("BepInEx.Core.dll"));
         Compile(dir, "UnityMod", "UnityMod.cs", null, full, physics, Part("BepInEx.Core.dll"));
         return dir;

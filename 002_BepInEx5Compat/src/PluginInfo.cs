@@ -1,3 +1,4 @@
+extern alias BepInEx5;
 using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.Mono;
@@ -74,6 +75,21 @@ namespace BepInEx5Compat {
         static void Set(Type t, string prop, object value) {
             // Static property, public or not.
             t.GetProperty(prop, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetSetMethod(true)?.Invoke(null, new object[] { value });
+        }
+
+        // Runs BepInEx 5's loader over the game as BepInEx 6 has it, so BepInEx 5 mods load from
+        // BepInEx/plugins and keep their configs in BepInEx/config; only BepInEx 5's own settings
+        // file lies in the compat folder. Its log goes to BepInEx 6's.
+        internal static void Start() {
+            string cfg = Path.Combine(Plugin.CompatDir, "config", "BepInEx.cfg");
+            WriteDefaults(cfg);
+            var paths = typeof(BepInEx5::BepInEx.Paths);
+            foreach (var name in new[] { "ExecutablePath", "GameRootPath", "ManagedPath", "BepInExRootPath", "ConfigPath", "PluginPath" })
+                Set(paths, name, typeof(Paths).GetProperty(name).GetValue(null));
+            Set(paths, "BepInExConfigPath", cfg);
+            BepInEx5::BepInEx.Logging.Logger.Listeners.Add(new Forwarder());
+            BepInEx5::BepInEx.Bootstrap.Chainloader.Initialize(null, false);
+            BepInEx5::BepInEx.Bootstrap.Chainloader.Start();
         }
 
         // Seed the config 5 reads so it can't open its own log or console over 6's.

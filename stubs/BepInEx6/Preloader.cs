@@ -9,18 +9,9 @@ using BepInEx.Logging;
 namespace BepInEx.Preloader.Core.Patching
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class PatcherPluginInfoAttribute : Attribute
+    public class PatcherPluginInfoAttribute : BepInPlugin
     {
-        public PatcherPluginInfoAttribute(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
-        }
-
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
+        public PatcherPluginInfoAttribute(string GUID, string Name, string Version) : base(GUID, Name, Version) { }
     }
 
     // "_all" targets every assembly.

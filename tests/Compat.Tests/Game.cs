@@ -11,6 +11,7 @@ static class Game
     public const string UnityVersion = "2021.3.15f1";
     static readonly string Bin = AppContext.BaseDirectory;
     static readonly Lazy<string> Fixtures = new(BuildFixtures);
+    static readonly string[] Framework = Directory.GetFiles(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "*.dll");
 
     // A part or a stand-in, as the build put it beside the tests.
     public static string Part(string file) => Path.Combine(Bin, file);
@@ -60,7 +61,7 @@ static class Game
     static string BuildFixtures()
     {
         var dir = Directory.CreateTempSubdirectory("fixtures").FullName;
-        var core = Compile(dir, "stripped/UnityEngine.CoreModule", "UnityEngine.CoreModule.cs", null);
+        Compile(dir, "stripped/UnityEngine.CoreModule", "UnityEngine.CoreModule.cs", null);
         var full = Compile(dir, "UnityEngine.CoreModule", "UnityEngine.CoreModule.cs", "FULL");
         var physics = Compile(dir, "UnityEngine.PhysicsModule", "UnityEngine.PhysicsModule.cs", null);
         var lib = Compile(dir, "ModLib", "ModLib.cs", null);
@@ -72,11 +73,10 @@ static class Game
 
     static string Compile(string dir, string output, string source, string? define, params string[] references)
     {
-        var framework = Directory.GetFiles(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "*.dll");
         var tree = CSharpSyntaxTree.ParseText(File.ReadAllText(Path.Combine(Bin, "Fixtures", source)),
             new CSharpParseOptions(preprocessorSymbols: define == null ? [] : [define]));
         var compilation = CSharpCompilation.Create(Path.GetFileName(output), [tree],
-            framework.Concat(references).Select(r => MetadataReference.CreateFromFile(r)),
+            Framework.Concat(references).Select(r => MetadataReference.CreateFromFile(r)),
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
         var path = Path.Combine(dir, output + ".dll");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

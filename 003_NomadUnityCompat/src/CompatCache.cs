@@ -143,7 +143,7 @@ namespace NomadUnityCompat
                         }
                     }
                 }
-                finally { foreach (var a in keep) a.Dispose(); }
+                finally { foreach (var a in keep) a.Dispose(); resolver.Dispose(); references.Dispose(); }
 
                 // Modules only the reference libraries have are copied as they are, with no merge.
                 foreach (var name in stale.Where(n => !gameFiles.ContainsKey(n)))

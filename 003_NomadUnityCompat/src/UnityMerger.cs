@@ -415,11 +415,16 @@ public sealed class UnityMerger
                 ins.Operand = null;
             }
         }
-        // call it before every return of the skeleton's cctor
+        // call it at every return of the skeleton's cctor: the ret itself becomes the call, so
+        // branches and leaves that target it run the call too
         var rets = dstCctor.Body.Instructions.Where(x => x.OpCode == OpCodes.Ret).ToList();
         var ilp = dstCctor.Body.GetILProcessor();
         foreach (var r in rets)
-            ilp.InsertBefore(r, Instruction.Create(OpCodes.Call, part));
+        {
+            ilp.InsertAfter(r, Instruction.Create(OpCodes.Ret));
+            r.OpCode = OpCodes.Call;
+            r.Operand = part;
+        }
     }
 
     private void ThrowBody(MethodDefinition m, string msg)

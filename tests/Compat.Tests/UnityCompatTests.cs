@@ -63,9 +63,12 @@ public class UnityCompatTests
     [Fact]
     public void Merge_TypeWithAStaticInitialiserKeepsTheGamesValuesAndGainsTheNewFields()
     {
-        var mathf = Merged(out _).GetType("UnityEngine.Mathf")!;
+        var merged = Merged(out _);
+        var mathf = merged.GetType("UnityEngine.Mathf")!;
         Assert.Equal(1, mathf.GetField("Kept")!.GetValue(null));
         Assert.Equal(42, mathf.GetField("Added")!.GetValue(null));
+        // The game's initialiser reaches its return only by a branch.
+        Assert.Equal(60, merged.GetType("UnityEngine.Time")!.GetField("Frames")!.GetValue(null));
     }
 
     [Fact]

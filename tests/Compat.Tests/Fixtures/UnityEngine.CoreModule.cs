@@ -20,6 +20,23 @@ namespace UnityEngine
 #endif
     }
 
+    public static class Time
+    {
+#if FULL
+        public static readonly float Scale = 1f;
+        public static readonly int Frames = 60;
+#else
+        public static readonly float Scale;
+
+        // Both ways out of the try block branch to the return.
+        static Time()
+        {
+            try { Scale = 1f; }
+            catch (Exception) { }
+        }
+#endif
+    }
+
 #if FULL
     public class Component : IDisposable
     {

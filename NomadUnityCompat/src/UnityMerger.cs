@@ -88,15 +88,15 @@ public sealed class UnityMerger
         }
 
         // pass 2: members + method shells
-        var typePairs = new List<(MethodDefinition s, MethodDefinition d)>();
+        var methodPairs = new List<(MethodDefinition s, MethodDefinition d)>();
         foreach (var t in srcTypes)
         {
             if (!_types.TryGetValue(t.FullName, out var d)) continue;
 
-            var addedFields = new HashSet<string>(d.Fields.Select(f => f.Name), StringComparer.Ordinal);
+            var fieldsSeen = new HashSet<string>(d.Fields.Select(f => f.Name), StringComparer.Ordinal);
             foreach (var f in t.Fields)
             {
-                if (addedFields.Contains(f.Name)) continue;
+                if (fieldsSeen.Contains(f.Name)) continue;
                 var fd = new FieldDefinition(f.Name, f.Attributes, MapType(f.FieldType));
                 if (f.HasConstant) fd.Constant = f.Constant;
                 if (f.InitialValue != null && f.InitialValue.Length > 0) fd.InitialValue = f.InitialValue;
@@ -110,10 +110,10 @@ public sealed class UnityMerger
                 if (!_newTypes.Contains(d)) FieldsAdded++;
             }
 
-            var addedMethods = new HashSet<string>(d.Methods.Select(MethodKey), StringComparer.Ordinal);
+            var methodsSeen = new HashSet<string>(d.Methods.Select(MethodKey), StringComparer.Ordinal);
             foreach (var m in t.Methods)
             {
-                if (addedMethods.Contains(MethodKey(m))) continue;
+                if (methodsSeen.Contains(MethodKey(m))) continue;
                 // A second static constructor on the same type would be invalid. The source
                 // initialiser is instead run later, as a separate method called from the existing
                 // one.
@@ -123,7 +123,7 @@ public sealed class UnityMerger
                 var sh = CloneMethodShell(m, d);
                 d.Methods.Add(sh);
                 _clonedMethods[m] = sh;
-                typePairs.Add((m, sh));
+                methodPairs.Add((m, sh));
                 if (!_newTypes.Contains(d)) MethodsAdded++;
             }
         }
@@ -179,7 +179,7 @@ public sealed class UnityMerger
         foreach (var (s, d) in _addedFields)
             CopyAttributes(s, d);
         // 覆盖:新增方法的覆盖关系必须带上,否则 Unity 的 override 永远不会被调到
-        foreach (var (s, d) in typePairs)
+        foreach (var (s, d) in methodPairs)
         {
             foreach (var ov in s.Overrides)
             {
@@ -195,7 +195,7 @@ public sealed class UnityMerger
         }
 
         // pass 4: bodies and initializers
-        foreach (var (s, d) in typePairs)
+        foreach (var (s, d) in methodPairs)
         {
             if (!s.HasBody) continue;
             try { CopyBody(s, d); }
@@ -234,13 +234,13 @@ public sealed class UnityMerger
             if (!e.IsForwarder || exported.Contains(e.FullName)) continue;
             var scope = e.Scope as AssemblyNameReference;
             if (scope == null) continue;
-            var scope2 = _dst.AssemblyReferences.FirstOrDefault(a => a.Name == scope.Name);
-            if (scope2 == null)
+            var dstScope = _dst.AssemblyReferences.FirstOrDefault(a => a.Name == scope.Name);
+            if (dstScope == null)
             {
-                scope2 = new AssemblyNameReference(scope.Name, scope.Version);
-                _dst.AssemblyReferences.Add(scope2);
+                dstScope = new AssemblyNameReference(scope.Name, scope.Version);
+                _dst.AssemblyReferences.Add(dstScope);
             }
-            _dst.ExportedTypes.Add(new ExportedType(e.Namespace, e.Name, _dst, scope2)
+            _dst.ExportedTypes.Add(new ExportedType(e.Namespace, e.Name, _dst, dstScope)
             {
                 Attributes = e.Attributes,
             });
@@ -555,7 +555,7 @@ public sealed class UnityMerger
         var dt = MapType(m.DeclaringType);
         // Only plain, non-specification local types are searched by key. A method on a generic
         // instance becomes a fresh MethodReference whose declaring type is the mapped instance.
-        if (dt is TypeDefinition dd && IsLocalOrTarget(m.DeclaringType))
+        if (dt is TypeDefinition dd && IsPlainLocal(m.DeclaringType))
         {
             var key = MethodKey(m);
             var found = dd.Methods.FirstOrDefault(x => MethodKey(x) == key);
@@ -578,13 +578,13 @@ public sealed class UnityMerger
         return mr;
     }
 
-    private bool IsLocalOrTarget(TypeReference t)
+    private bool IsPlainLocal(TypeReference t)
         => t is not TypeSpecification && IsLocal(t);
 
     private FieldReference MapField(FieldReference f)
     {
         var dt = MapType(f.DeclaringType);
-        if (dt is TypeDefinition dd && IsLocalOrTarget(f.DeclaringType))
+        if (dt is TypeDefinition dd && IsPlainLocal(f.DeclaringType))
         {
             // Fields are matched by name only, because field names are unique within a type in
             // this merge.

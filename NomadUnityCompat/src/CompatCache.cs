@@ -28,8 +28,8 @@ namespace NomadUnityCompat
         public static Result Sync(string bepinexDir, string managedDir, string unityVersion, string[] searchDirs, System.Action<string> log)
         {
             var result = new Result { Folder = Path.Combine(bepinexDir, "unity-compat") };
-            var mono = LibsVersion(unityVersion);
-            var libsDir = Path.Combine(Path.Combine(bepinexDir, "unity-libs"), mono);
+            var libsVersion = LibsVersion(unityVersion);
+            var libsDir = Path.Combine(Path.Combine(bepinexDir, "unity-libs"), libsVersion);
             var manifest = Path.Combine(result.Folder, ManifestName);
 
             var stored = ReadManifest(manifest);    // first entry: unity version + compat version
@@ -39,7 +39,7 @@ namespace NomadUnityCompat
             if (!Directory.Exists(libsDir) || !Directory.GetFiles(libsDir, "UnityEngine*.dll").Any())
             {
                 Clear(result.Folder);
-                result.Problem = "the Unity " + mono + " libraries aren't installed (BepInEx\\unity-libs\\" + mono + ")";
+                result.Problem = "the Unity " + libsVersion + " libraries aren't installed (BepInEx\\unity-libs\\" + libsVersion + ")";
                 return result;
             }
 
@@ -48,8 +48,8 @@ namespace NomadUnityCompat
             var updated = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
             // A missing header or a different Unity or compat version rebuilds every module,
             // whatever the per-file stamps say.
-            var current = !stored.TryGetValue("", out var have) || have != stamp;
-            if (current) Clear(result.Folder);      // a game update or compat update: start over
+            var outdated = !stored.TryGetValue("", out var have) || have != stamp;
+            if (outdated) Clear(result.Folder);      // a game update or compat update: start over
 
             var gameFiles = Directory.GetFiles(managedDir, "UnityEngine*.dll").ToDictionary(Path.GetFileName, f => f, System.StringComparer.OrdinalIgnoreCase);
             var refs = Directory.GetFiles(libsDir, "UnityEngine*.dll").ToDictionary(Path.GetFileName, f => f, System.StringComparer.OrdinalIgnoreCase);
@@ -64,7 +64,7 @@ namespace NomadUnityCompat
                 var cached = Path.Combine(result.Folder, name);
                 // A module is rebuilt when the header changed, its manifest entry is missing or
                 // differs, or its cached file is gone.
-                if (current || !stored.TryGetValue(name, out var have2) || have2 != sources || !File.Exists(cached))
+                if (outdated || !stored.TryGetValue(name, out var storedSources) || storedSources != sources || !File.Exists(cached))
                     stale.Add(name);
             }
             // Files no longer among the reference libraries.
@@ -99,10 +99,8 @@ namespace NomadUnityCompat
                         prepared.Add((name, implementation));
                     }
 
-                    foreach (var item in prepared)
+                    foreach (var (name, implementation) in prepared)
                     {
-                        var name = item.name;
-                        var implementation = item.implementation;
                         var refFile = refs[name];
                         // Each reference library is disposed after its merge, while the game
                         // modules stay open until all are written.
@@ -117,10 +115,8 @@ namespace NomadUnityCompat
                     }
 
                     // Written only once every module has been merged.
-                    foreach (var item in prepared)
+                    foreach (var (name, implementation) in prepared)
                     {
-                        var name = item.name;
-                        var implementation = item.implementation;
                         var cached = Path.Combine(result.Folder, name);
                         var temp = cached + ".tmp";
                         try
@@ -155,7 +151,7 @@ namespace NomadUnityCompat
                 // old stamps and the next start redoes the work.
                 WriteManifest(manifest, stamp, updated);
             }
-            else if (current)
+            else if (outdated)
             {
                 // Nothing was stale but the header changed, so only the new header and stamps need
                 // storing.

@@ -74,7 +74,7 @@ namespace BepInEx5Compat {
 
         static void Set(Type t, string prop, object value) {
             // Static property, public or not.
-            t.GetProperty(prop, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetSetMethod(true)?.Invoke(null, new object[] { value });
+            t.GetProperty(prop, Any)?.GetSetMethod(true)?.Invoke(null, new object[] { value });
         }
 
         // Runs BepInEx 5's loader over the game as BepInEx 6 has it, so BepInEx 5 mods load from

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInExLogging = BepInEx.Logging;
 
 namespace BepInEx6Compat;
 

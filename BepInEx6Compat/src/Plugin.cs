@@ -19,7 +19,7 @@ public class Plugin : BaseUnityPlugin
 
     // Nomad drops a BepInEx 6 runtime here.
     internal static string CompatDir =>
-        System.IO.Path.Combine(System.IO.Path.Combine(Paths.BepInExRootPath, "compat"), "BepInEx6");
+        Path.Combine(Path.Combine(Paths.BepInExRootPath, "compat"), "BepInEx6");
 
     void Awake()
     {
@@ -29,10 +29,10 @@ public class Plugin : BaseUnityPlugin
         if (_started) return;
         _started = true;
 
-        string core = System.IO.Path.Combine(CompatDir, "BepInEx.Core.dll");
+        string core = Path.Combine(CompatDir, "BepInEx.Core.dll");
         // Without the runtime's core library nothing can be resolved, so the resolver is never
         // hooked and the host is not started.
-        if (!System.IO.File.Exists(core))
+        if (!File.Exists(core))
         {
             Logger.LogError($"BepInEx 6's runtime is missing ({core}), so BepInEx 6 mods can't load. " +
                             "Reinstall BepInEx with Nomad Mod Downloader.");
@@ -71,11 +71,11 @@ public class Plugin : BaseUnityPlugin
 
         // The compat folder is searched before BepInEx 5's core, so the newer runtime's build of a
         // shared name takes precedence.
-        var dirs = new[] { CompatDir, System.IO.Path.Combine(Paths.BepInExRootPath, "core") };
+        var dirs = new[] { CompatDir, Path.Combine(Paths.BepInExRootPath, "core") };
         foreach (var dir in dirs)
         {
-            var path = System.IO.Path.Combine(dir, name + ".dll");
-            if (System.IO.File.Exists(path)) return Assembly.LoadFrom(path);
+            var path = Path.Combine(dir, name + ".dll");
+            if (File.Exists(path)) return Assembly.LoadFrom(path);
         }
         try
         {

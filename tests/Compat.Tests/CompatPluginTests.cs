@@ -2,8 +2,8 @@ using Xunit;
 
 namespace Compat.Tests;
 
-// J1 to J4: a compatibility plugin runs the mods of the other BepInEx (6 in BepInEx 5's example game
-// for J1 and J2, 5 in BepInEx 6's for J3 and J4).
+// A compatibility plugin runs the mods of the other BepInEx (6 in BepInEx 5's example game, 5 in
+// BepInEx 6's).
 public class CompatPluginTests
 {
     static string Compat(int other) => $"BepInEx/compat/BepInEx{other}";
@@ -24,7 +24,7 @@ public class CompatPluginTests
     [Theory]
     [InlineData(6, 5)]
     [InlineData(5, 6)]
-    public void J1_J3_TheOtherBepInExsModsRunAndLogOnce(int other, int own)
+    public void TheOtherBepInExsModsRunAndLogOnce(int other, int own)
     {
         var game = NewGame(other, own);
         var cfg = Path.Combine(game, Compat(other), "config", "BepInEx.cfg");
@@ -43,7 +43,7 @@ public class CompatPluginTests
     [Theory]
     [InlineData(6, 5)]
     [InlineData(5, 6)]
-    public void J2_J4_AMissingOrBrokenRuntimeIsLoggedAndTheOtherPluginsStillLoad(int other, int own)
+    public void AMissingOrBrokenRuntimeIsLoggedAndTheOtherPluginsStillLoad(int other, int own)
     {
         var game = NewGame(other, own);
         File.Delete(Path.Combine(game, Runtime(other)));

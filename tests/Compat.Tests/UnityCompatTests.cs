@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Compat.Tests;
 
-// J5 to J7: Unity Compatibility in the BepInEx 6 example game, then the rules they rest on.
+// Unity Compatibility in the BepInEx 6 example game, then the rules it rests on.
 public class UnityCompatTests
 {
     const string Works = "Twice(21) = 42, Added = 42, Gravity = -9.81";
@@ -13,7 +13,7 @@ public class UnityCompatTests
     static string Start(string game) => Game.Run("BepInEx6Game", game, Game.UnityVersion);
 
     [Fact]
-    public void J5_RestoredFilesArePreparedOnceAndRemovedWithoutTheLibraries()
+    public void RestoredFilesArePreparedOnceAndRemovedWithoutTheLibraries()
     {
         var game = Game.NewUnityGame();
         var first = Start(game);
@@ -35,14 +35,14 @@ public class UnityCompatTests
     }
 
     [Fact]
-    public void J6_AModCallingAStrippedMemberGetsTheRestoredValue()
+    public void AModCallingAStrippedMemberGetsTheRestoredValue()
     {
         var output = Start(Game.NewUnityGame());
         Assert.Contains("Unity Mod] Twice(21) = 42, Added = 42", output);
     }
 
     [Fact]
-    public void J7_RestoredModulesAreServedAfterPatching()
+    public void RestoredModulesAreServedAfterPatching()
     {
         var output = Start(Game.NewUnityGame());
         Assert.Contains("Unity Compatibility ready (2 restored module(s), 0 loaded now).", output);
